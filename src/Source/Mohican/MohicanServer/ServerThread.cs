@@ -1,4 +1,7 @@
+using System;
+using System.IO;
 using System.Net.Sockets;
+using System.Text;
 using System.Threading;
 using MohicanCommon;
 
@@ -85,13 +88,52 @@ namespace MohicanCore
                 ModDataExch.ReqInfo = ReqInfo;
                 ModDataExch.ServerSoftwareName = Configuration.ServerSoftwareName;
 
-                SendRetVal ret = response.DoServe(ModDataExch);
+                SendRetVal ret;
+                if(Path.GetFileName(ReqInfo.CommandQueryFile).ToLower() == "!auth.conf")
+                    ret = SendRetVal.FileError;
+                else if(!Authorized(ReqInfo))
+                    ret = m_Static.ServeStatus("401 Unauthorized", "WWW-Authenticate: Basic realm=\"Mohican\"", ReqInfo.ParamHost, Configuration.ServerSoftwareName, ReqInfo.ConnectionType);
+                else
+                    ret = response.DoServe(ModDataExch);
                 if(ret == SendRetVal.FileError)
                     ret = m_Static.ServeStatus("404 Not Found", null, ReqInfo.ParamHost, Configuration.ServerSoftwareName, ReqInfo.ConnectionType);
                 if(ret != SendRetVal.Success || ReqInfo.ConnectionType != Connection.KeepAlive)
                     break;
             }
             ClientSocket.Close();
+        }
+
+        /// <summary>
+        /// This function checks the request's credentials against the user:password lines of the nearest
+        /// !auth.conf in the requested path's directory or its parents up to WWWRoot; true when none protects it
+        /// </summary>
+        private static bool Authorized(RequestInformation ReqInfo)
+        {
+            EnumerationOptions AnyCase = new EnumerationOptions();
+            AnyCase.MatchCasing = MatchCasing.CaseInsensitive;
+
+            string dir = ReqInfo.CommandQueryFile;
+            do
+            {
+                dir = dir.Substring(0, dir.LastIndexOf('/'));
+                string path = ConfigInformation.WWWRoot + dir;
+                if(!Directory.Exists(path))
+                    continue;
+
+                string[] authFiles = Directory.GetFiles(path, "!auth.conf", AnyCase);
+                if(authFiles.Length == 0)
+                    continue;
+                try
+                {
+                    string pair = Encoding.UTF8.GetString(Convert.FromBase64String(ReqInfo.ParamAuthorization));
+                    return pair.Length > 0 && Array.IndexOf(File.ReadAllLines(authFiles[0]), pair) >= 0;
+                }
+                catch
+                {
+                    return false;
+                }
+            } while(dir.Length > 0);
+            return true;
         }
     }
 }
