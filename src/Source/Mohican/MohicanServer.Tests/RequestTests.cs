@@ -37,7 +37,10 @@ namespace MohicanServer.Tests
             using(Socket s = server.Connect())
             {
                 byte[] body;
-                Assert.Contains("Content-type: text/html", TestServer.Ask(s, "HEAD /page.html HTTP/1.0\r\n\r\n", out body));
+                Assert.StartsWith("HTTP/1.1 404 Not Found", TestServer.Ask(s, "HEAD /none.html HTTP/1.1\r\nHost: t\r\n\r\n", out body));
+                string head = TestServer.Ask(s, "HEAD /page.html HTTP/1.0\r\n\r\n", out body);
+                Assert.StartsWith("HTTP/1.0 200 OK", head);
+                Assert.Contains("Content-type: text/html", head);
                 Assert.True(TestServer.Closed(s));
             }
         }

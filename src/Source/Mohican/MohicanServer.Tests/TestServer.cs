@@ -62,7 +62,7 @@ namespace MohicanServer.Tests
         }
 
         /// <summary>
-        /// Sends a request and reads one answer: its header, and Content-length bytes of body
+        /// Sends a request and reads one answer: its header, and Content-length bytes of body unless it is a HEAD
         /// </summary>
         public static string Ask(Socket s, string Request, out byte[] Body)
         {
@@ -72,7 +72,7 @@ namespace MohicanServer.Tests
             while(!head.ToString().EndsWith("\r\n\r\n") && s.Receive(one) == 1)
                 head.Append((char)one[0]);
             Match length = Regex.Match(head.ToString(), @"Content-length: (\d+)");
-            Body = new byte[length.Success ? int.Parse(length.Groups[1].Value) : 0];
+            Body = new byte[length.Success && !Request.StartsWith("HEAD") ? int.Parse(length.Groups[1].Value) : 0];
             for(int read = 0; read < Body.Length; )
                 read += s.Receive(Body, read, Body.Length - read, SocketFlags.None);
             return head.ToString();

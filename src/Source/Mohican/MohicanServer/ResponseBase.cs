@@ -165,7 +165,7 @@ namespace MohicanCore
 
         /// <summary>
         /// This function answers with a status other than 200 OK ("404 Not Found") and a short HTML page,
-        /// ExtraLine is a further header line or null
+        /// ExtraLine is a further header line or null; the answer to a HEAD request has no page
         /// </summary>
         public SendRetVal ServeStatus(string Status, string ExtraLine, string Host, string ServerSoftwareName, Connection ConnectionType)
         {
@@ -185,7 +185,7 @@ namespace MohicanCore
             EndHeader();
 
             SendRetVal ret = SendHeader();
-            if(ret != SendRetVal.Success)
+            if(ret != SendRetVal.Success || this is ResponseHead)
                 return ret;
             return SendData(Body, Body.Length);
         }

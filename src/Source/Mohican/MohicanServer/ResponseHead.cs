@@ -1,4 +1,5 @@
 using System;
+using System.IO;
 using MohicanCommon;
 
 namespace MohicanCore
@@ -17,30 +18,31 @@ namespace MohicanCore
 	/// </summary>
         public override SendRetVal DoServe(ModuleDataExchange ModDataExch) 
 	{    	
+	    if(!File.Exists(FileName) && !Directory.Exists(FileName))
+		return SendRetVal.FileError;
 	    ClearHeader();	
    	   
 	    try
 	    {
-		// HTTP STATUS CODE 300
-		string tmp = "HTTP/" + ModDataExch.ReqInfo.CommandHighVerNum + "." + ModDataExch.ReqInfo.CommandLowVerNum + " " +
-		    300 + " Found";
+		// HTTP STATUS CODE 200: OK, the header a GET would send
+		string tmp = "HTTP/" + ModDataExch.ReqInfo.CommandHighVerNum + "." + ModDataExch.ReqInfo.CommandLowVerNum + " 200 OK";
 		AddStringToHeader(tmp);
 
-		// CONTENT TYPE FOR REDIRECTION
+		// CONTENT TYPE
 		AddItemToHeader("Content-type", GetContentType(FileName));
 
-		// REDIRECTION DATE
+		// DATE
 		AddItemToHeader("Date", DateTime.Now.ToString("r"));
 
-		// REDIRECTION SERVER
+		// SERVER
 		AddItemToHeader("Server", ModDataExch.ServerSoftwareName);
 
-		// REDIRECTION HOST - IF ANY
+		// HOST - IF ANY
 		if(ModDataExch.ReqInfo.ParamHost != "")
 	            AddItemToHeader("Host", ModDataExch.ReqInfo.ParamHost);
 
-		// always close persistent HTTP connection after a redirection
-		AddItemToHeader("Connection", "Close");
+		// CONNECTION TYPE
+		AddItemToHeader("Connection", ResponseBase.Connection2String(ModDataExch.ReqInfo.ConnectionType));
 
 		// EndHeader needed by ResponseBase
 		EndHeader();

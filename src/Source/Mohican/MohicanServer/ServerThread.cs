@@ -92,11 +92,11 @@ namespace MohicanCore
                 if(Path.GetFileName(ReqInfo.CommandQueryFile).ToLower() == "!auth.conf")
                     ret = SendRetVal.FileError;
                 else if(!Authorized(ReqInfo))
-                    ret = m_Static.ServeStatus("401 Unauthorized", "WWW-Authenticate: Basic realm=\"Mohican\"", ReqInfo.ParamHost, Configuration.ServerSoftwareName, ReqInfo.ConnectionType);
+                    ret = response.ServeStatus("401 Unauthorized", "WWW-Authenticate: Basic realm=\"Mohican\"", ReqInfo.ParamHost, Configuration.ServerSoftwareName, ReqInfo.ConnectionType);
                 else
                     ret = response.DoServe(ModDataExch);
                 if(ret == SendRetVal.FileError)
-                    ret = m_Static.ServeStatus("404 Not Found", null, ReqInfo.ParamHost, Configuration.ServerSoftwareName, ReqInfo.ConnectionType);
+                    ret = response.ServeStatus("404 Not Found", null, ReqInfo.ParamHost, Configuration.ServerSoftwareName, ReqInfo.ConnectionType);
                 if(ret != SendRetVal.Success || ReqInfo.ConnectionType != Connection.KeepAlive)
                     break;
             }
