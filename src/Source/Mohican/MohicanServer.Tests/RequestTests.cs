@@ -42,6 +42,9 @@ namespace MohicanServer.Tests
                 Assert.StartsWith("HTTP/1.0 200 OK", head);
                 Assert.Contains("Content-type: text/html", head);
                 Assert.True(TestServer.Closed(s));
+                string none;
+                Assert.Contains("Content-type: text/html", server.Ask("HEAD / HTTP/1.1\r\nHost: t\r\n\r\n", out none));
+                Assert.StartsWith("HTTP/1.1 301 Moved Permanently", server.Ask("HEAD /dir HTTP/1.1\r\nHost: t\r\n\r\n", out none));
             }
         }
 
@@ -85,6 +88,7 @@ namespace MohicanServer.Tests
                 string body;
                 Assert.StartsWith("HTTP/1.1 404 Not Found", server.Ask("GET /missing.html HTTP/1.1\r\nHost: t\r\n\r\n", out body));
                 Assert.StartsWith("HTTP/1.1 404 Not Found", server.Ask("GET / HTTP/1.1\r\nHost: t\r\n\r\n", out body));
+                Assert.StartsWith("HTTP/1.1 404 Not Found", server.Ask("HEAD / HTTP/1.1\r\nHost: t\r\n\r\n", out body));
             }
         }
 
