@@ -18,10 +18,11 @@ namespace MohicanCore
 	/// </summary>
         public override SendRetVal DoServe(ModuleDataExchange ModDataExch) 
 	{    	
-	    if(!File.Exists(FileName) && !(Configuration.DirectoryListing && Directory.Exists(FileName)))
+	    bool IsFile = File.Exists(FileName);
+	    if(!IsFile && !(Configuration.DirectoryListing && Directory.Exists(FileName)))
 		return SendRetVal.FileError;
 	    // a directory without its closing '/' is moved there, as for a GET
-	    if(!File.Exists(FileName) && !FileName.EndsWith("/"))
+	    if(!IsFile && !FileName.EndsWith("/"))
 		return ServeMovedPermanentlyWarning(ModDataExch.ReqInfo.CommandQueryFile + '/', ModDataExch.ReqInfo.ParamHost, ModDataExch.ServerSoftwareName) ? SendRetVal.Success : SendRetVal.FileError;
 	    ClearHeader();	
    	   
@@ -32,7 +33,7 @@ namespace MohicanCore
 		AddStringToHeader(tmp);
 
 		// CONTENT TYPE
-		AddItemToHeader("Content-type", File.Exists(FileName) ? GetContentType(FileName) : "text/html");
+		AddItemToHeader("Content-type", IsFile ? GetContentType(FileName) : "text/html");
 
 		// DATE
 		AddItemToHeader("Date", DateTime.Now.ToString("r"));
