@@ -59,7 +59,6 @@ namespace MohicanCore
         public bool StartHttpService()
         {
             // Initialize the Dispatcher
-            Dispatcher disp = new Dispatcher();
             if(! Dispatcher.Initialize())
             {
                 Logger.WriteLog("Unable to start Dispatcher");
