@@ -358,17 +358,15 @@ namespace MohicanCore
 				    //Looking for ContentLength bytes
 					if (m_InternalRequestBufferLength >= RequestedLength)
 					{
-						int MaxLen = RequestedLength;
-
-						m_postData  = new Byte[MaxLen];
-						System.Array.Copy(m_InternalRequestBuffer, m_InternalRequestBufferStart, m_postData, 0, MaxLen);
+						m_postData  = new Byte[RequestedLength];
+						System.Array.Copy(m_InternalRequestBuffer, m_InternalRequestBufferStart, m_postData, 0, RequestedLength);
 
 						//Remove this request from internal buffer
-						int EraseLength = m_InternalRequestBufferStart + MaxLen;
+						int EraseLength = m_InternalRequestBufferStart + RequestedLength;
 						JustReceived = true; //We do not need to receive because there are more bytes in buffer
 						
 						//Calculate buffer length after erase
-						m_InternalRequestBufferLength -= MaxLen;
+						m_InternalRequestBufferLength -= RequestedLength;
 
 						//Buffer is starting at its first byte
 						m_InternalRequestBufferStart = 0;
