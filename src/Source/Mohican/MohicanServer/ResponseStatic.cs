@@ -115,7 +115,7 @@ namespace MohicanCore
 		//send file
 		for(int i=0; i<file.Length; )
 		{
-		    int readlength = 32768;  // read 32 k buffers
+		    int readlength = m_ContentData.Length;  // read 32 k buffers
 		    if(file.Length - i < readlength)
 			readlength = (int)file.Length - i;
 
