@@ -29,8 +29,7 @@ namespace MohicanCore
 	    try
 	    {
 		// HTTP STATUS CODE 200: OK, the header a GET would send
-		string tmp = "HTTP/" + ModDataExch.ReqInfo.CommandHighVerNum + "." + ModDataExch.ReqInfo.CommandLowVerNum + " 200 OK";
-		AddStringToHeader(tmp);
+		AddStringToHeader("HTTP/" + ModDataExch.ReqInfo.CommandHighVerNum + "." + ModDataExch.ReqInfo.CommandLowVerNum + " 200 OK");
 
 		// CONTENT TYPE
 		AddItemToHeader("Content-type", IsFile ? GetContentType(FileName) : "text/html");

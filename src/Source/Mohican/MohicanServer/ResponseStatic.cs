@@ -55,8 +55,7 @@ namespace MohicanCore
 	    try
 	    {
 		// HTTP STATUS CODE 200: OK
-		string tmp = "HTTP/" + ModDataExch.ReqInfo.CommandHighVerNum + "." + ModDataExch.ReqInfo.CommandLowVerNum + " 200 OK";
-		AddStringToHeader(tmp);
+		AddStringToHeader("HTTP/" + ModDataExch.ReqInfo.CommandHighVerNum + "." + ModDataExch.ReqInfo.CommandLowVerNum + " 200 OK");
 
 		// CONTENT TYPE
 		AddItemToHeader("Content-type", GetContentType(FileName));
@@ -244,8 +243,7 @@ namespace MohicanCore
 
 	    try
 	    {
-		string tmp = "HTTP/" + ReqInfo.CommandHighVerNum + "." + ReqInfo.CommandLowVerNum + " 200 OK";
-		AddStringToHeader(tmp);
+		AddStringToHeader("HTTP/" + ReqInfo.CommandHighVerNum + "." + ReqInfo.CommandLowVerNum + " 200 OK");
 
 		AddItemToHeader("Content-type", "text/html");
 		AddItemToHeader("Date", DateTime.Now.ToString("r"));
